@@ -283,7 +283,5 @@ namespace BepInEx.Configuration
             obj is KeyboardShortcut other && MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);
 
         public override int GetHashCode() => MainKey.GetHashCode();
-
-        public override string ToString() => Serialize();
     }
 }

@@ -50,19 +50,15 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object obj)
         {
-            GameObject go = obj as GameObject ?? (obj as Component)?.gameObject;
-            if (go != null)
-                go.transform.Root().gameObject.m_keepOnLoad = true;
+            if (obj is GameObject go)
+                go.m_keepOnLoad = true;
         }
 
-        // Copies the component's whole object, children included, and returns the copy's match.
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        // Copies the component's whole object and returns the copy's matching component.
+        public static T Instantiate<T>(T original, Transform parent) where T : Component
         {
-            GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
-            GameObject copy = source.Copy(parent);
-            if (original is GameObject)
-                return (T)(Object)copy;
-            return (T)(Object)copy.m_components[source.m_components.IndexOf((Component)(Object)original)];
+            GameObject source = original.gameObject;
+            return (T)source.Copy(parent).m_components[source.m_components.IndexOf(original)];
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -174,8 +170,6 @@ namespace UnityEngine
                 clone.Attach(copy);
                 copy.m_components.Add(clone);
             }
-            foreach (Transform child in transform.m_children)
-                child.gameObject.Copy(copy.transform).name = child.gameObject.name;
             return copy;
         }
     }
@@ -306,7 +300,5 @@ namespace UnityEngine
         {
             position += relativeTo == Space.Self ? rotation * translation : translation;
         }
-
-        internal Transform Root() => m_parent == null ? this : m_parent.Root();
     }
 }

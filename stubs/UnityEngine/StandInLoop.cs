@@ -36,6 +36,7 @@ namespace UnityEngine
             SceneBuilder = null;
             SceneManagement.SceneManager.ClearHandlers();
             Time.Reset();
+            // Twice, so that neither this frame nor the one before holds a key.
             Input.SetFrame(Enumerable.Empty<KeyCode>(), 0f, 0f, 0f);
             Input.SetFrame(Enumerable.Empty<KeyCode>(), 0f, 0f, 0f);
             Cursor.lockState = CursorLockMode.None;
