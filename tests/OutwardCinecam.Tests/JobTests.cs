@@ -6,7 +6,7 @@ using static OutwardCinecam.Tests.GameFolder;
 
 namespace OutwardCinecam.Tests
 {
-    /// <summary>One test a job of ../shared/JOBS.md, driven through the example host.</summary>
+    /// <summary>One test a job of the plug-in, driven through the example host.</summary>
     public class JobTests
     {
         internal const string Tuning = "set 05. Director Mode: Fine Tuning/";
