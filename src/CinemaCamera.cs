@@ -2628,6 +2628,9 @@ namespace OutwardCinecam
             if (!_active)
             {
                 m_isDirectorActive = false;
+                // A director shot type must not outlive the mode, or a later frozen camera skips
+                // its follow as if the action cam were aiming.
+                m_currentShotType = DirectorShotType.LockedStatic;
 
                 if (HasCamera)
                 {

@@ -155,6 +155,10 @@ namespace OutwardCinecam.Tests
             string follow = game.Status("move Player1 3 0 0", "wait 1");
             Assert.Equal("(0.00,0.00,2.67)", Field(follow, "pos"));
             AssertLooksAt(follow, new Vector3(3f, 1.5f, 0f), 10f);
+
+            // A camera placed after leaving Director Mode from the action cam still follows.
+            game.Run("LeftAlt BackQuote", "LeftAlt X", "lock Bandit", "-", "LeftAlt X", "unlock", "G x5", "-");
+            AssertLooksAt(game.Status("move Player1 -3 0 0", "wait 1"), new Vector3(-3f, 1.5f, 0f), 10f);
         }
 
         [Fact]
