@@ -169,7 +169,7 @@ namespace OutwardCinecam
 
         private bool m_cursorWasLockedLastFrame = true;
 
-        private GameObject m_dofVolumeObj;
+        private GameObject m_globalVolumeObj;
         private PostProcessProfile m_profile;
         private DepthOfField m_dof;
         private Bloom m_bloom;
@@ -280,7 +280,7 @@ namespace OutwardCinecam
             // Saving is switched off while old entries are migrated and every setting is bound, so
             // the file is written once at the end instead of once per entry. The finally block
             // puts the caller's setting back even if a step throws.
-            bool savePrevented = Config.SaveOnConfigSet;
+            bool previousSaveOnSet = Config.SaveOnConfigSet;
             Config.SaveOnConfigSet = false;
             try
             {
@@ -293,7 +293,7 @@ namespace OutwardCinecam
             }
             finally
             {
-                Config.SaveOnConfigSet = savePrevented;
+                Config.SaveOnConfigSet = previousSaveOnSet;
             }
             // Writes the migrated and newly bound layout back to disk. Retired entries drop out of
             // the file here.
@@ -939,7 +939,7 @@ namespace OutwardCinecam
 
             // The volume and profile are built once and live under this plugin's object. Later
             // inits only move it onto the new camera's layer.
-            if (m_dofVolumeObj == null)
+            if (m_globalVolumeObj == null)
             {
                 GameObject volObj = new GameObject("CinecamGlobalVolume");
                 volObj.transform.SetParent(transform, false);
@@ -953,7 +953,7 @@ namespace OutwardCinecam
                 // destroys it and its settings explicitly.
                 PostProcessProfile profile = ScriptableObject.CreateInstance<PostProcessProfile>();
                 volume.profile = profile;
-                m_dofVolumeObj = volObj;
+                m_globalVolumeObj = volObj;
                 m_profile = profile;
 
                 m_dof = profile.AddSettings<DepthOfField>();
@@ -1005,7 +1005,7 @@ namespace OutwardCinecam
             }
             // The volume's layer must be inside the camera's volumeLayer mask set above, or it has
             // no effect.
-            m_dofVolumeObj.layer = mainCam.gameObject.layer;
+            m_globalVolumeObj.layer = mainCam.gameObject.layer;
             // The clone is not built here. BuildCinematicCamera copies this camera the first time
             // a camera mode is entered.
             m_sourceCamera = mainCam;
@@ -1648,7 +1648,7 @@ namespace OutwardCinecam
         private void UpdatePostProcessing()
         {
             // Nothing is applied until InitCamera has built the volume.
-            if (m_dofVolumeObj == null) return;
+            if (m_globalVolumeObj == null) return;
             bool globalBypass = this.globalPPBypass != null && this.globalPPBypass.Value;
 
             if (m_dof != null)
@@ -2239,7 +2239,7 @@ namespace OutwardCinecam
             string path = Path.Combine(Path.Combine(Path.Combine(Paths.ConfigPath, "OutwardCinecam"), "Presets"), fileName + ".json");
             if (!File.Exists(path)) return;
 
-            bool savePrevented = Config.SaveOnConfigSet;
+            bool previousSaveOnSet = Config.SaveOnConfigSet;
             Config.SaveOnConfigSet = false;
             try
             {
@@ -2260,7 +2260,7 @@ namespace OutwardCinecam
             }
             finally
             {
-                Config.SaveOnConfigSet = savePrevented;
+                Config.SaveOnConfigSet = previousSaveOnSet;
                 // Saved in finally, so the values applied before a failure are written as well.
                 Config.Save();
             }
@@ -2284,11 +2284,11 @@ namespace OutwardCinecam
             // With nothing locked, the camera looks 5 m ahead of the character.
             lookTarget = host.CenterPosition + vizFacing * 5f;
 
-            Character lock_ = host.TargetingSystem != null ? host.TargetingSystem.LockedCharacter : null;
-            if (lock_ != null)
+            Character lockedEnemy = host.TargetingSystem != null ? host.TargetingSystem.LockedCharacter : null;
+            if (lockedEnemy != null)
             {
-                vizFacing = (lock_.CenterPosition - host.CenterPosition).normalized;
-                lookTarget = lock_.CenterPosition;
+                vizFacing = (lockedEnemy.CenterPosition - host.CenterPosition).normalized;
+                lookTarget = lockedEnemy.CenterPosition;
             }
 
             // Flattened so the camera stays upright.
@@ -2879,7 +2879,7 @@ namespace OutwardCinecam
             // InitCamera. m_initPending stops Update from retrying in the meantime.
             CancelInvoke("InitCamera");
             m_initPending = true;
-            Invoke("InitCamera", AfSubjectScanInterval);
+            Invoke("InitCamera", 0.1f);
         }
 
         private void OnDestroy()
@@ -2895,9 +2895,9 @@ namespace OutwardCinecam
             SetUIVisible(true);
             // Puts back the game camera's own AA mode, since this class overrides it every frame.
             if (m_mainPpLayer != null) m_mainPpLayer.antialiasingMode = m_mainOriginalAA;
-            if (m_dofVolumeObj != null)
+            if (m_globalVolumeObj != null)
             {
-                Destroy(m_dofVolumeObj);
+                Destroy(m_globalVolumeObj);
             }
             if (m_profile != null)
             {
