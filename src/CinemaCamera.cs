@@ -633,7 +633,7 @@ namespace OutwardCinecam
         /// flag and an optional custom drawer the same way.
         /// </summary>
         private ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description,
-            AcceptableValueBase accept = null, bool advanced = false, System.Action<ConfigEntryBase> customDrawer = null)
+            AcceptableValueBase accept = null, bool advanced = false, Action<ConfigEntryBase> customDrawer = null)
         {
             // m_cfgOrder counts down from 10000, and higher Order values are listed first. That
             // makes the panel show entries in binding order.
@@ -1026,7 +1026,7 @@ namespace OutwardCinecam
             // The holder is inactive, so the clone's components don't wake up and run before the
             // game-specific ones are removed.
             holder.SetActive(false);
-            m_camera = UnityEngine.Object.Instantiate(m_sourceCamera, holder.transform);
+            m_camera = Instantiate(m_sourceCamera, holder.transform);
             m_camera.gameObject.SetActive(false);
 
             m_ppLayer = m_camera.GetComponent<PostProcessLayer>();
@@ -1628,7 +1628,7 @@ namespace OutwardCinecam
                 // Only canvases that are currently enabled are hidden and recorded. Showing the
                 // HUD again re-enables exactly those and leaves ones the game disabled itself
                 // alone.
-                Canvas[] allCanvases = UnityEngine.Object.FindObjectsOfType<Canvas>();
+                Canvas[] allCanvases = FindObjectsOfType<Canvas>();
                 List<Canvas> toHide = new List<Canvas>();
                 foreach (Canvas c in allCanvases)
                 {
@@ -1649,7 +1649,7 @@ namespace OutwardCinecam
         {
             // Nothing is applied until InitCamera has built the volume.
             if (m_globalVolumeObj == null) return;
-            bool globalBypass = this.globalPPBypass != null && this.globalPPBypass.Value;
+            bool globalBypass = globalPPBypass != null && globalPPBypass.Value;
 
             if (m_dof != null)
             {
@@ -1874,7 +1874,7 @@ namespace OutwardCinecam
             // catch thin objects the sphere missed.
             for (int i = 0; i < 8; i++)
             {
-                float angle = i * (float)Math.PI / 4f;
+                float angle = i * Mathf.PI / 4f;
                 Ray ray = m_camera.ViewportPointToRay(new Vector3(
                     0.5f + Mathf.Cos(angle) * AfRingSpan,
                     0.5f + Mathf.Sin(angle) * AfRingSpan,
@@ -2369,7 +2369,7 @@ namespace OutwardCinecam
             {
                 float randomH = UnityEngine.Random.Range(minH, maxH);
                 float randomD = UnityEngine.Random.Range(minD, maxD);
-                float hAngle = UnityEngine.Random.Range(0f, 2f * (float)Math.PI);
+                float hAngle = UnityEngine.Random.Range(0f, 2f * Mathf.PI);
                 Vector3 offset = new Vector3(Mathf.Sin(hAngle) * randomD, randomH, Mathf.Cos(hAngle) * randomD);
                 Vector3 candidatePos = playerPos + offset;
 
@@ -2468,7 +2468,7 @@ namespace OutwardCinecam
             }
             else if (m_currentShotType == DirectorShotType.Slider)
             {
-                float randomAngle = UnityEngine.Random.Range(0f, 2f * (float)Math.PI);
+                float randomAngle = UnityEngine.Random.Range(0f, 2f * Mathf.PI);
                 // The slider moves along a random horizontal direction at 0.5 to 3.5 m/s.
                 m_sliderDirection = new Vector3(Mathf.Sin(randomAngle), 0, Mathf.Cos(randomAngle)).normalized;
                 m_sliderSpeed = UnityEngine.Random.Range(0.5f, 3.5f);
@@ -2789,12 +2789,12 @@ namespace OutwardCinecam
 
         private void Movement()
         {
-            float scroll = UnityEngine.Input.GetAxis("Mouse ScrollWheel");
+            float scroll = Input.GetAxis("Mouse ScrollWheel");
             if (scroll != 0f)
             {
                 // Alt plus scroll zooms, limited to 10° to 120°. Scroll alone changes the speed,
                 // which never goes below 0.
-                if (UnityEngine.Input.GetKey(KeyCode.LeftAlt))
+                if (Input.GetKey(KeyCode.LeftAlt))
                 {
                     if (m_camera != null)
                     {
@@ -2864,7 +2864,7 @@ namespace OutwardCinecam
             // builds a fresh one from the new main camera.
             if (mode == LoadSceneMode.Single && m_camera != null)
             {
-                UnityEngine.Object.Destroy(m_camera.gameObject);
+                Destroy(m_camera.gameObject);
                 m_camera = null;
             }
 
