@@ -1469,8 +1469,8 @@ namespace OutwardCinecam
                         goalPos = currentChasePos + (toGoal / toGoalLength) * chaseHit.distance;
                     }
 
-                    // The smoothing time is 1 / tracking speed. Example: speed 3 gives about 0.33
-                    // s.
+                    // The smoothing time is 1 / tracking speed. Example: speed 3 gives about
+                    // 0.33 s.
                     CinemaCameraTrans.position = Vector3.SmoothDamp(CinemaCameraTrans.position, goalPos, ref m_chaseCurrentVel, 1f / trackingSpeed.Value);
                 }
                 else if (m_currentShotType == DirectorShotType.Slider)
@@ -2031,8 +2031,8 @@ namespace OutwardCinecam
 
             // The pull time is kept at 0.02 s or more, so SmoothDamp never gets a near-zero time.
             pullTime = Mathf.Max(pullTime, 0.02f);
-            // Easing in log space makes a rack from 1 m to 2 m take as long as one from 10 m to 20
-            // m.
+            // Easing in log space makes a rack from 1 m to 2 m take as long as one from 10 m
+            // to 20 m.
             m_afLogFocus = Mathf.SmoothDamp(m_afLogFocus, Mathf.Log(Mathf.Max(target, 0.5f)), ref m_afLogFocusVel, pullTime);
             m_afLogAperture = Mathf.SmoothDamp(m_afLogAperture, Mathf.Log(Mathf.Clamp(stopDownTo, 0.1f, 32f)), ref m_afLogApertureVel, pullTime);
 
