@@ -2780,8 +2780,7 @@ namespace OutwardCinecam
             // zero.
             CinemaCameraTrans.Rotate(Vector3.forward, -m_rotInput.x * m_rotationZ * Time.deltaTime, Space.Self);
 
-            Quaternion rot = CinemaCameraTrans.rotation;
-            Vector3 euler = rot.eulerAngles;
+            Vector3 euler = CinemaCameraTrans.rotation.eulerAngles;
             euler.z = 0f;
             // Pulls roll back toward level at a rate of 10 per second.
             CinemaCameraTrans.rotation = Quaternion.Lerp(CinemaCameraTrans.rotation, Quaternion.Euler(euler), 10f * Time.deltaTime);
